@@ -399,11 +399,14 @@ namespace Cyleno.Backup.PSDirectLib
                 if (pipeLine.Error.Count > 0)
                 {
                     List<ErrorRecord> errors = new List<ErrorRecord>();
-                    // Read() removes an item, so Count shrinks while i grows, and only part of the
-                    // queue may be drained.
-                    for (int i = 0; i < pipeLine.Error.Count; i++)
+                    while (pipeLine.Error.Count > 0)
                     {
                         object errObj = pipeLine.Error.Read();
+                        // The error stream wraps each ErrorRecord in a PSObject.
+                        if (errObj is PSObject && ((PSObject)errObj).BaseObject is ErrorRecord)
+                        {
+                            errObj = ((PSObject)errObj).BaseObject;
+                        }
                         if (errObj != null)
                         {
                             Log.Message("Error object: {0}", errObj.ToString());
