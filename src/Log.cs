@@ -22,7 +22,7 @@ namespace Cyleno.Backup.PSDirectLib
         /// </summary>
         public static void TabMessage(int tabs, string format, params object[] args)
         {
-            Write(() => new string('\t', Math.Max(tabs, 0)) +
+            Write(() => new string('\t', tabs) +
                 ((args == null || args.Length == 0) ? format : String.Format(format, args)));
         }
 
