@@ -65,8 +65,16 @@ namespace Cyleno.Backup.PSDirectLib
             _isRemote = isRemote;
             _initializeRunspace = initializeRunspace;            
             // The constructor opens the runspace at once, so a failed connection surfaces here as
-            // an exception.
-            Reconnect();
+            // an exception, after the runspace is released.
+            try
+            {
+                Reconnect();
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
         }
 
 

@@ -180,7 +180,7 @@ namespace Cyleno.Backup.PSDirectLib
 
         static private bool isPowerShellOfValidVersion()
         {
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine");
+            using RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine");
             if (null == rk)
                 return false;
             String verStr = (String)rk.GetValue("PowerShellVersion", String.Empty);

@@ -39,7 +39,7 @@ namespace Cyleno.Backup.PSDirectLib
                         _hostPSInvoker.InvokeScalar(cmd);
                         // Running a trivial command checks that the session really reaches the
                         // guest before it is treated as open.
-                        InvokeScalar("[System.IO.Path]::GetTempFileName()");
+                        InvokeScalar("[System.IO.Path]::GetTempPath()");
                     }
                     catch (Exception e)
                     {
