@@ -205,14 +205,12 @@ namespace Cyleno.Backup.PSDirectLib
 
         public void CopyFileFromHostToGuest(string strSrc, string strDst)
         {
-            Action action = null;
             // copy the file to be transferred to the VM host
             string fileInHost = string.Empty;
             try
             {
                 fileInHost = _fileManager.CopyFileToHost(strSrc);
-                if (action == null) action = () => _guestOp.CopyFileFromHostToGuest(fileInHost, strDst);
-                doInvoke(action);
+                doInvoke(() => _guestOp.CopyFileFromHostToGuest(fileInHost, strDst));
             }
             finally
             {
@@ -223,13 +221,11 @@ namespace Cyleno.Backup.PSDirectLib
 
         public void CopyFileFromGuestToHost(string strSrc, string strDst)
         {
-            Action action = null;
             string fileInHost = string.Empty;
             try
             {
                 fileInHost = _fileManager.GetRealPath(strDst);
-                if (action == null) action = () => _guestOp.CopyFileFromGuestToHost(strSrc, fileInHost);
-                doInvoke(action);
+                doInvoke(() => _guestOp.CopyFileFromGuestToHost(strSrc, fileInHost));
                 _fileManager.CopyFileFromHost(fileInHost, strDst);
             }
             finally
