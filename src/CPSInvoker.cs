@@ -214,7 +214,7 @@ namespace Cyleno.Backup.PSDirectLib
         {
             lock (_lock)
             {
-                Exception _lastException = null;
+                Exception lastException = null;
                 for (int i = 0; i < 1; i++)
                 {
                     try
@@ -224,17 +224,17 @@ namespace Cyleno.Backup.PSDirectLib
                     catch (Exception ex)
                     {
                         Log.TabMessage(2, "[PS] First chance exception: {0}", ex.ToString());
-                        _lastException = ex;
+                        lastException = ex;
                     }
                 }
 
                 string message = string.Empty;
-                if (_lastException != null && !string.IsNullOrEmpty(_lastException.Message))
+                if (lastException != null && !string.IsNullOrEmpty(lastException.Message))
                 {
-                    message = _lastException.Message;
+                    message = lastException.Message;
                 }
 
-                throw new Exception(String.Format("Failed to execute PowerShell command: {0}", message), _lastException);
+                throw new Exception(String.Format("Failed to execute PowerShell command: {0}", message), lastException);
             }
         }
 
@@ -287,11 +287,11 @@ namespace Cyleno.Backup.PSDirectLib
         {
             if (col.Count == 0)
             {
-                throw new Exception(String.Format("Unable to retrieve object"));
+                throw new Exception("Unable to retrieve object");
             }
             else if (col.Count > 1)
             {
-                throw new Exception(String.Format("Too many objects were retrieved"));
+                throw new Exception("Too many objects were retrieved");
             }
 
             return col[0];
@@ -367,11 +367,9 @@ namespace Cyleno.Backup.PSDirectLib
             string passw = creds.GetPassword();
             for (int i = 0; i < passw.Length; i++)
             {
-                char c = passw[i];
-                psPassword.AppendChar(c);
+                psPassword.AppendChar(passw[i]);
             }
-            var psCreds = new PSCredential(creds.UserName, psPassword);
-            return psCreds;
+            return new PSCredential(creds.UserName, psPassword);
         }
 
         private Collection<PSObject> InvokeScriptInternal(string script)
@@ -472,9 +470,9 @@ namespace Cyleno.Backup.PSDirectLib
                     _invoke.Dispose();
                 }
             }
-            catch (Exception _ex)
+            catch (Exception ex)
             {
-                Log.Exception(_ex);
+                Log.Exception(ex);
             }
         }
     }
