@@ -44,8 +44,8 @@ namespace Cyleno.Backup.PSDirectLib
         {
             // Strips the first _shareLocalPath.Length characters, so the local root must be the
             // prefix of the path for the result to be right.
-            int sharedRootPathLen = localPath.IndexOf(_shareLocalPath);
-            if (sharedRootPathLen < 0)
+            int sharedRootPathIndex = localPath.IndexOf(_shareLocalPath);
+            if (sharedRootPathIndex < 0)
             {
                 throw new Exception("Unable get remote path from local: invalid local path");
             }
@@ -76,8 +76,7 @@ namespace Cyleno.Backup.PSDirectLib
                 CopyFile(src, fullPathTrg);
             });
 
-            string result = getLocalPathFromRemote(fullPathTrg);            
-            return result;
+            return getLocalPathFromRemote(fullPathTrg);
         }
         
         public void CopyFileFromHost(string src, string dst)
@@ -107,8 +106,7 @@ namespace Cyleno.Backup.PSDirectLib
                 }
             });
 
-            string result = getLocalPathFromRemote(fullPath);
-            return result;
+            return getLocalPathFromRemote(fullPath);
         }
 
         public void DeleteFolder(string path)
