@@ -33,12 +33,12 @@ namespace Cyleno.Backup.PSDirectLib
                        
             try
             {
-                using (RegistryKey vbrkey = Registry.LocalMachine.OpenSubKey("Software\\Cyleno\\Cyleno Backup and Replication"))
+                using (RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey("Software\\Cyleno\\Cyleno Backup and Replication"))
                 {
-                    if (vbrkey != null)
+                    if (settingsKey != null)
                     {
-                        EnableLogging = Convert.ToBoolean(vbrkey.GetValue("EnablePsDirectLog", EnableLogging));                        
-                        ConnectionTimeoutSec = (int)Convert.ToInt32(vbrkey.GetValue("ConnectionTimeoutSec", ConnectionTimeoutSec));
+                        EnableLogging = Convert.ToBoolean(settingsKey.GetValue("EnablePsDirectLog", EnableLogging));                        
+                        ConnectionTimeoutSec = Convert.ToInt32(settingsKey.GetValue("ConnectionTimeoutSec", ConnectionTimeoutSec));
                     }
                 }
             }
